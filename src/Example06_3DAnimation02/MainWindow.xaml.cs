@@ -73,13 +73,11 @@ namespace Example06_3DAnimation02
                     new Point(1, 0),
                 });
 
-            var GeoModel3D = new GeometryModel3D
+            return new GeometryModel3D
             {
                 Geometry = mGeo3D,
                 Material = new DiffuseMaterial(brush)
             };
-
-            return GeoModel3D;
         }
 
         private ObjectAnimationUsingKeyFrames OaUkfVis(double time)
@@ -144,8 +142,7 @@ namespace Example06_3DAnimation02
                 {
                     Color col = colors[(i * 2 + j) % 6];
 
-                    var GeoModel3D = this.GModel3D(new SolidColorBrush(col), p3cols[j]);
-                    model3DGroup.Children.Add(GeoModel3D);
+                    model3DGroup.Children.Add(this.GModel3D(new SolidColorBrush(col), p3cols[j]));
                 }
 
                 em3ds[i] = new ModelUIElement3D();
@@ -233,7 +230,7 @@ namespace Example06_3DAnimation02
                 if (vs == null)
                     vs = aviManager.AddVideoStream(
                         true,
-                        (double)fps,
+                        fps,
                         bitmap);
                 else
                     vs.AddFrame(bitmap);
