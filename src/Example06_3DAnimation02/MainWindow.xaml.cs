@@ -14,9 +14,9 @@ namespace Example06_3DAnimation02
         : Window
     {
         private const double TIME = 4;// sec
-        private const int NUM_C = 3;// numbet of cubes
+        private const int NUM_C = 3;// number of cubes
 
-        private AnimationClock[] _clockSR = new AnimationClock[NUM_C];// scale rotate
+        private AnimationClock[] _clockRot = new AnimationClock[NUM_C];// rotate
         private AnimationClock _clockScY0;// scale Y
         private AnimationClock _clockScY1;// scale Y
         private AnimationClock[] _clockVis = new AnimationClock[NUM_C];// visibility
@@ -42,7 +42,7 @@ namespace Example06_3DAnimation02
         {
             for (int i = 0; i < NUM_C; ++i)
             {
-                this._clockSR[i].Controller.Begin();
+                this._clockRot[i].Controller.Begin();
                 this._clockVis[i].Controller.Begin();
             }
             this._clockScY0.Controller.Begin();
@@ -53,7 +53,7 @@ namespace Example06_3DAnimation02
         {
             for (int i = 0; i < NUM_C; ++i)
             {
-                this._clockSR[i].Controller.Stop();
+                this._clockRot[i].Controller.Stop();
                 this._clockVis[i].Controller.Stop();
             }
             this._clockScY0.Controller.Stop();
@@ -154,9 +154,9 @@ namespace Example06_3DAnimation02
                 t3dg.Children.Add(new RotateTransform3D(axisangle));
                 var aRota = new DoubleAnimation(0, 360, new Duration(TimeSpan.FromSeconds(TIME)));
                 aRota.RepeatBehavior = RepeatBehavior.Forever;
-                this._clockSR[i] = aRota.CreateClock();
-                axisangle.ApplyAnimationClock(AxisAngleRotation3D.AngleProperty, this._clockSR[i]);
-                this._clockSR[i].Controller.Stop();
+                this._clockRot[i] = aRota.CreateClock();
+                axisangle.ApplyAnimationClock(AxisAngleRotation3D.AngleProperty, this._clockRot[i]);
+                this._clockRot[i].Controller.Stop();
 
                 var translate = new TranslateTransform3D((i - 1) * 6, 0, 0);
                 t3dg.Children.Add(translate);
@@ -217,7 +217,7 @@ namespace Example06_3DAnimation02
             {
                 for (int i = 0; i < NUM_C; ++i)
                 {
-                    this._clockSR[i].Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(t), TimeSeekOrigin.BeginTime);
+                    this._clockRot[i].Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(t), TimeSeekOrigin.BeginTime);
                     this._clockVis[i].Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(t), TimeSeekOrigin.BeginTime);
                 }
                 this._clockScY0.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(t), TimeSeekOrigin.BeginTime);
@@ -241,7 +241,7 @@ namespace Example06_3DAnimation02
 
             for (int i = 0; i < NUM_C; ++i)
             {
-                this._clockSR[i].Controller.Stop();
+                this._clockRot[i].Controller.Stop();
                 this._clockVis[i].Controller.Stop();
             }
             this._clockScY0.Controller.Stop();
